@@ -397,7 +397,7 @@ namespace SelnoLix
                 // Errors are told apart by text found in the exception message, and any other text
                 // is shown as it is.
                 if (ex.Message.Contains("registered")) lblStatus.Text = "Este email ya está registrado.";
-                else if (ex.Message.Contains("valid email")) lblStatus.Text = "El formato del email no es válido.";
+                else if (ex.Message.Contains("validate email")) lblStatus.Text = "El formato del email no es válido.";
                 else lblStatus.Text = "Error: " + ex.Message;
             }
             finally

@@ -24,7 +24,8 @@ namespace SelnoLix
                 AutoConnectRealtime = true
             };
 
-            Client = new Supabase.Client(SUPABASE_URL, SUPABASE_KEY, options);
+            // The SUPABASE_URL environment variable, when set, points the program at another server.
+            Client = new Supabase.Client(Environment.GetEnvironmentVariable("SUPABASE_URL") ?? SUPABASE_URL, SUPABASE_KEY, options);
             await Client.InitializeAsync();
         }
 
