@@ -9,7 +9,6 @@ namespace SelnoLix
     public class Form1 : Form
     {
         private Color colorBg = ColorTranslator.FromHtml("#05050b");
-        private Color colorText = Color.FromArgb(240, 240, 240);
 
         public Form1()
         {
@@ -19,10 +18,8 @@ namespace SelnoLix
         private void InitializeComponent()
         {
             this.Size = new Size(1000, 700);
-            this.StartPosition = FormStartPosition.CenterScreen;
             this.Text = "SelnoLix";
             this.BackColor = colorBg;
-            this.ForeColor = colorText;
         }
     }
 }

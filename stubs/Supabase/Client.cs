@@ -23,7 +23,7 @@ namespace Supabase
 
         public Client(string url, string key, SupabaseOptions options)
         {
-            this.options = options ?? new SupabaseOptions();
+            this.options = options;
             Auth = new Gotrue.Client(url, key);
         }
 
