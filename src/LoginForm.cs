@@ -330,11 +330,12 @@ namespace SelnoLix
             if (!string.IsNullOrEmpty(path) && File.Exists(path))
             {
                 try {
-                    // Loading from a stream that is then closed keeps the file unlocked; the catch
-                    // leaves the logo blank on an unreadable image.
+                    // The picture box gets a copy of the image, which needs no open stream, so the
+                    // file stays unlocked; the catch leaves the logo blank on an unreadable image.
                     using (FileStream fs = new FileStream(path, FileMode.Open, FileAccess.Read))
+                    using (Image image = Image.FromStream(fs))
                         {
-                            pbLogo.Image = Image.FromStream(fs);
+                            pbLogo.Image = new Bitmap(image);
                         }
                     }
                     catch { }

@@ -323,9 +323,11 @@ namespace SelnoLix
             {
                 try
                 {
+                    // The picture box gets a copy of the image, which needs no open stream.
                     using (var fs = new FileStream(foundImage, FileMode.Open, FileAccess.Read))
+                    using (var image = Image.FromStream(fs))
                     {
-                        pbLogo.Image = Image.FromStream(fs);
+                        pbLogo.Image = new Bitmap(image);
                     }
                 }
                 catch { }
@@ -380,8 +382,8 @@ namespace SelnoLix
 
             try
             {
-                // A false result shows no message and leaves "Creando cuenta..." on screen, and
-                // the finally block re-enables the controls.
+                // A false result shows an error in place of "Creando cuenta...", and the finally
+                // block re-enables the controls.
                 bool ok = await SupabaseManager.SignUp(email, password);
                 if (ok)
                 {
@@ -389,6 +391,11 @@ namespace SelnoLix
                     MessageBox.Show("¡Cuenta creada con éxito!\n\nPor favor, revisa tu bandeja de entrada y confirma tu email antes de iniciar sesión.", "Registro Completado", MessageBoxButtons.OK, MessageBoxIcon.Information);
                     this.DialogResult = DialogResult.OK;
                     this.Close();
+                }
+                else
+                {
+                    lblStatus.ForeColor = colorError;
+                    lblStatus.Text = "No se pudo crear la cuenta.";
                 }
             }
             catch (Exception ex)
