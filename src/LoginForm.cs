@@ -99,21 +99,21 @@ namespace SelnoLix
             pnlCard.Controls.Add(CreateLabel("Correo Electrónico", padding, y));
             y += 25;
 
-            var emailCnt = CreateInputContainer(padding, y, contentWidth);
+            var pnlEmail = CreateInputContainer(padding, y, contentWidth);
             txtEmail = CreateInternalTextBox();
-            emailCnt.Controls.Add(txtEmail);
-            pnlCard.Controls.Add(emailCnt);
+            pnlEmail.Controls.Add(txtEmail);
+            pnlCard.Controls.Add(pnlEmail);
             y += 50;
 
             // Password
             pnlCard.Controls.Add(CreateLabel("Contraseña", padding, y));
             y += 25;
 
-            var passCnt = CreateInputContainer(padding, y, contentWidth);
+            var pnlPass = CreateInputContainer(padding, y, contentWidth);
             txtPassword = CreateInternalTextBox();
             txtPassword.PasswordChar = '•';
-            passCnt.Controls.Add(txtPassword);
-            pnlCard.Controls.Add(passCnt);
+            pnlPass.Controls.Add(txtPassword);
+            pnlCard.Controls.Add(pnlPass);
             y += 50;
 
             // Options
