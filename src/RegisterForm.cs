@@ -297,11 +297,11 @@ namespace SelnoLix
             // Walks up from the app folder and uses the first "images" folder that holds a logo
             // file. Within that folder the extensions are tried in list order, so logo.png wins
             // over logo.jpg.
-            string path = AppDomain.CurrentDomain.BaseDirectory;
+            string baseDir = AppDomain.CurrentDomain.BaseDirectory;
             string[] ext = { ".png", ".jpg", ".jpeg", ".webp" };
             string foundImage = "";
 
-            DirectoryInfo dirInfo = new DirectoryInfo(path);
+            DirectoryInfo dirInfo = new DirectoryInfo(baseDir);
             while (dirInfo != null)
             {
                 string imagesPath = Path.Combine(dirInfo.FullName, "images");
