@@ -286,9 +286,7 @@ namespace SelnoLix
 
         private TextBox CreateInternalTextBox()
         {
-            TextBox t = new TextBox { Dock = DockStyle.Fill, Font = new Font("Segoe UI", 11), BackColor = colorInput, ForeColor = Color.White };
-            t.BorderStyle = BorderStyle.None;
-            return t;
+            return new TextBox { Dock = DockStyle.Fill, Font = new Font("Segoe UI", 11), BackColor = colorInput, ForeColor = Color.White, BorderStyle = BorderStyle.None };
         }
 
         // --- CARGA DE RECURSOS ---
