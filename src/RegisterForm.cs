@@ -73,7 +73,7 @@ namespace SelnoLix
             int paddingLeft = 30;
             int contentWidth = pnlCard.Width - (paddingLeft * 2);
 
-            // 1. LOGO (Dentro de la tarjeta)
+            // LOGO (Dentro de la tarjeta)
             pbLogo = new PictureBox
             {
                 SizeMode = PictureBoxSizeMode.Zoom,
@@ -86,7 +86,7 @@ namespace SelnoLix
 
             yPos += 70;
 
-            // 2. TÍTULO
+            // TÍTULO
             Label lblTitle = new Label
             {
                 Text = "Crear Cuenta",
